@@ -104,6 +104,7 @@ namespace CustomInstaller.Tests
         public void DefaultNamesTheUnnamedValue()
         {
             RegistryHelper.WriteToRegistryKey(key, "(Default)", "unnamed");
+            Assert.True(RegistryHelper.KeyExists(key, "(Default)", "unnamed"));
             RegistryHelper.WriteToRegistryKey(key, "(Default)", 3, RegistryType.DWord);
 
             using (RegistryKey rk = Registry.CurrentUser.OpenSubKey(subKey))

@@ -57,16 +57,20 @@ namespace CustomInstaller.Tests
         }
 
         [Fact]
-        public void ReadingAnIntThrowsForDataThatIsNotANumber()
+        public void ReadingAnIntFailsForDataThatIsNotANumber()
         {
             RegistryHelper.WriteToRegistryKey(key, "Name", "text");
 
-            Assert.Throws<FormatException>(() => RegistryHelper.TryGetData(key, "Name", out int number));
+            Assert.False(RegistryHelper.TryGetData(key, "Name", out int number));
+            Assert.Equal(0, number);
         }
 
         [Fact]
         public void ChecksKeyValueAndData()
         {
+            Assert.False(RegistryHelper.KeyExists(key));
+            Assert.Null(Registry.CurrentUser.OpenSubKey(subKey));
+
             RegistryHelper.WriteToRegistryKey(key, "Name", "text");
             RegistryHelper.WriteToRegistryKey(key, "Count", 5, RegistryType.DWord);
 
@@ -124,7 +128,9 @@ namespace CustomInstaller.Tests
 
             Assert.True(RegistryHelper.TryDeleteValue(key, "Name"));
             Assert.False(RegistryHelper.KeyExists(key, "Name"));
-            Assert.False(RegistryHelper.TryDeleteValue(key, "Name"));
+            Assert.True(RegistryHelper.TryDeleteValue(key, "Name"));
+            Assert.True(RegistryHelper.TryDeleteValue(key + @"\Missing", "Name"));
+            Assert.Null(Registry.CurrentUser.OpenSubKey(subKey + @"\Missing"));
         }
 
         [Fact]
@@ -135,11 +141,12 @@ namespace CustomInstaller.Tests
 
             Assert.Equal("HKEY_CURRENT_USER", RegistryHelper.GetBaseKey(key).Name);
             Assert.Equal(subKey, RegistryHelper.GetSubKeyString(key));
+            Assert.Null(RegistryHelper.OpenKey(key));
+            RegistryHelper.WriteToRegistryKey(key, "Name", "text");
             using (RegistryKey rk = RegistryHelper.OpenKey(key))
             {
                 Assert.Equal(@"HKEY_CURRENT_USER\" + subKey, rk.Name, ignoreCase: true);
             }
-            Assert.NotNull(Registry.CurrentUser.OpenSubKey(subKey));
         }
 
         [Fact]

@@ -127,10 +127,10 @@ namespace Com.Absolute.PS.CustomInstaller
                     Object rKeyVal = rk.GetValue(value);
                     if (rKeyVal != null)
                     {
-                        // Convert.ToInt32 throws for data it cannot convert, such as a non-numeric
-                        // string or a QWORD above int.MaxValue; the exception is not caught here.
-                        int actualData = Convert.ToInt32(rKeyVal);
-                        return data.Equals(actualData);
+                        // Data that is not an int, such as a non-numeric string or a QWORD above
+                        // int.MaxValue, does not match.
+                        int actualData;
+                        return int.TryParse(Convert.ToString(rKeyVal), out actualData) && data.Equals(actualData);
                     }
                 }
 
@@ -229,10 +229,8 @@ namespace Com.Absolute.PS.CustomInstaller
                     Object rKeyVal = rk.GetValue(value);
                     if (rKeyVal != null)
                     {
-                        // Throws for non-numeric or out-of-range data instead of returning false.
-                        int actualData = Convert.ToInt32(rKeyVal);
-                        data = actualData;
-                        return true;
+                        // Non-numeric or out-of-range data returns false.
+                        return int.TryParse(Convert.ToString(rKeyVal), out data);
                     }
                 }
 
@@ -248,15 +246,15 @@ namespace Com.Absolute.PS.CustomInstaller
         /// <returns>If the key is found and deleted, or does not exist then return true. If there's another error (such as lacking permissions), return false.</returns>
         public static bool TryDeleteValue(string key, string value)
         {
-            using (RegistryKey rk = OpenKey(key))
+            using (RegistryKey rk = OpenKey(key, true))
             {
                 if (rk != null)
                 {
-                    // Any failure from DeleteValue, such as lacking permissions, is reported as
-                    // false.
+                    // A missing value is not an error; any other failure from DeleteValue, such as
+                    // lacking permissions, is reported as false.
                     try
                     {
-                        rk.DeleteValue(value);
+                        rk.DeleteValue(value, false);
                     }
                     catch (Exception)
                     {
@@ -350,20 +348,19 @@ namespace Com.Absolute.PS.CustomInstaller
         }
 
         /// <summary>
-        /// Gets the registry key. If the key does not exist, it is created.
+        /// Gets the registry key, without creating it.
         /// </summary>
         /// <param name="key">The registry key</param>
-        /// <returns>The subkey object</returns>
-        public static RegistryKey OpenKey(string key)
+        /// <param name="writable">Whether the key is opened for writing</param>
+        /// <returns>The subkey object, or null if the key does not exist</returns>
+        public static RegistryKey OpenKey(string key, bool writable = false)
         {
             // Read the key from registry
             RegistryKey rk = GetBaseKey(key);
 
             string subKey = GetSubKeyString(key);
 
-            // CreateSubKey returns the key opened for writing, creating it and any missing parent
-            // keys first when absent.
-            return rk.CreateSubKey(subKey);
+            return rk.OpenSubKey(subKey, writable);
         }
 
         /// <summary>
@@ -374,7 +371,9 @@ namespace Com.Absolute.PS.CustomInstaller
         /// <param name="data">The data to write for the given registry key and value</param>
         public static void WriteToRegistryKey(string key, string value, object data)
         {
-            using (RegistryKey rk = OpenKey(key))
+            // CreateSubKey returns the key opened for writing, creating it and any missing parent
+            // keys first when absent.
+            using (RegistryKey rk = GetBaseKey(key).CreateSubKey(GetSubKeyString(key)))
             {
                 // Handle (Default) references
                 if ("(Default)".Equals(value))
@@ -395,7 +394,7 @@ namespace Com.Absolute.PS.CustomInstaller
         /// <param name="registryType">The type of the registry value</param>
         public static void WriteToRegistryKey(string key, string value, object data, RegistryType registryType)
         {
-            using (RegistryKey rk = OpenKey(key))
+            using (RegistryKey rk = GetBaseKey(key).CreateSubKey(GetSubKeyString(key)))
             {
                 // Handle (Default) references
                 if ("(Default)".Equals(value))

@@ -98,8 +98,7 @@ namespace Com.Absolute.PS.CustomInstaller
                     {
                         // Data of any registry type is compared as its Convert.ToString form, so a
                         // DWORD 5 matches the string "5".
-                        string actualData = Convert.ToString(rKeyVal);
-                        return data.Equals(actualData);
+                        return data.Equals(Convert.ToString(rKeyVal));
                     }
                 }
 
@@ -162,11 +161,10 @@ namespace Com.Absolute.PS.CustomInstaller
                     Object rKeyVal = rk.GetValue(value);
                     if (rKeyVal != null)
                     {
-                        string actData = Convert.ToString(rKeyVal);
                         // Set as soon as the value is found, so the caller sees the stored data
                         // even when the comparison fails.
-                        actualData = actData;
-                        return data.Equals(actData);
+                        actualData = Convert.ToString(rKeyVal);
+                        return data.Equals(actualData);
                     }
                 }
 
@@ -196,8 +194,7 @@ namespace Com.Absolute.PS.CustomInstaller
                     Object rKeyVal = rk.GetValue(value);
                     if (rKeyVal != null)
                     {
-                        string actualData = Convert.ToString(rKeyVal);
-                        data = actualData;
+                        data = Convert.ToString(rKeyVal);
                         return true;
                     }
                 }
@@ -292,7 +289,6 @@ namespace Com.Absolute.PS.CustomInstaller
             GroupCollection groups = Regex.Match(key, pattern).Groups;
 
             string baseKey = groups["BaseKey"].Value;
-            string subKey = groups["SubKey"].Value;
 
             try
             {
@@ -342,9 +338,7 @@ namespace Com.Absolute.PS.CustomInstaller
             string pattern = @"^(?<BaseKey>[^\\]+)\\(?<SubKey>.*)$";
             GroupCollection groups = Regex.Match(key, pattern).Groups;
 
-            string baseKey = groups["BaseKey"].Value;
-            string subKey = groups["SubKey"].Value;
-            return subKey;
+            return groups["SubKey"].Value;
         }
 
         /// <summary>

@@ -292,33 +292,33 @@ namespace Com.Absolute.PS.CustomInstaller
 
             try
             {
-                RegistryKey t;
+                RegistryKey baseRegistryKey;
                 // Hive names must match exactly in upper case; anything else, including an empty
                 // base, falls to the default branch.
                 switch (baseKey)
                 {
                     case "HKEY_CLASSES_ROOT":
-                        t = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, registryView);
+                        baseRegistryKey = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, registryView);
                         break;
                     case "HKEY_CURRENT_USER":
-                        t = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, registryView);
+                        baseRegistryKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, registryView);
                         break;
                     case "HKEY_LOCAL_MACHINE":
-                        t = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView);
+                        baseRegistryKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView);
                         break;
                     case "HKEY_USERS":
-                        t = RegistryKey.OpenBaseKey(RegistryHive.Users, registryView);
+                        baseRegistryKey = RegistryKey.OpenBaseKey(RegistryHive.Users, registryView);
                         break;
                     case "HKEY_CURRENT_CONFIG":
-                        t = RegistryKey.OpenBaseKey(RegistryHive.CurrentConfig, registryView);
+                        baseRegistryKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentConfig, registryView);
                         break;
                     default:
                         // Unrecognised hive names resolve to HKEY_LOCAL_MACHINE.
-                        t = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView);
+                        baseRegistryKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView);
                         break;
                 }
 
-                return t;
+                return baseRegistryKey;
             }
             catch
             {
@@ -405,28 +405,28 @@ namespace Com.Absolute.PS.CustomInstaller
         internal static bool Is64BitOperatingSystem()
         {
             // Method 1 = check if we are in a 64 bit process
-            bool m1 = IntPtr.Size == 8;
+            bool is64BitProcess = IntPtr.Size == 8;
 
             // Method 2 = on Windows XP or later, check if the process runs under WOW64
-            bool m2 = (Environment.OSVersion.Version.Major == 5 && Environment.OSVersion.Version.Minor >= 1) || Environment.OSVersion.Version.Major >= 6;
+            bool isWindowsXPOrLater = (Environment.OSVersion.Version.Major == 5 && Environment.OSVersion.Version.Minor >= 1) || Environment.OSVersion.Version.Major >= 6;
             // 5.1 is the first version where WOW64 exists; older versions go straight to the
             // 32-bit result.
-            if (m2)
+            if (isWindowsXPOrLater)
             {
                 using (Process p = Process.GetCurrentProcess())
                 {
-                    bool retVal;
+                    bool isWow64;
 
                     // If the native check reports failure, the OS is treated as 32-bit even from a
                     // 64-bit process.
-                    if (!NativeMethods.IsWow64Process(p.Handle, out retVal))
+                    if (!NativeMethods.IsWow64Process(p.Handle, out isWow64))
                     {
                         return false;
                     }
 
                     // A 64-bit process implies a 64-bit OS, and a 32-bit process under WOW64 means
                     // the same.
-                    return (m1 || retVal);
+                    return (is64BitProcess || isWow64);
                 }
             }
             else

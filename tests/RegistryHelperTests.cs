@@ -7,7 +7,7 @@ using Xunit;
 namespace CustomInstaller.Tests
 {
     /// <summary>
-    /// The registry jobs, through RegistryHelper's public calls on the current user's hive; each
+    /// RegistryHelper's public calls on the current user's hive; each
     /// test works under a key of its own and removes it afterwards.
     /// </summary>
     public class RegistryHelperTests : IDisposable
